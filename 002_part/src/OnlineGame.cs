@@ -42,10 +42,12 @@ internal static class OnlineGame {
         if (skipUpdate) arguments = ArgsAfterUpdateFlag(arguments);
         string ticket = ReadTicket(arguments);
         string browser = ReadBrowser(arguments);
-        var user = WindowsIdentity.GetCurrent().User;
+        SecurityIdentifier user = null;
+        // Mono has no SID for the user; the user name then keeps the channel per user.
+        try { user = WindowsIdentity.GetCurrent().User; } catch (NotImplementedException) { }
         // The pipe name includes the user's SID, so separate users on one machine each get their
         // own launcher channel.
-        string pipeName = "PetPetWalk.Desktop." + user.Value;
+        string pipeName = "PetPetWalk.Desktop." + (user != null ? user.Value : Environment.UserName);
         bool firstInstance;
         // A Local\ mutex is per session. A second launch in the same session hands its ticket and
         // browser to the running copy and exits.
@@ -184,11 +186,15 @@ internal static class OnlineGame {
                         status.Start();
                     };
                     view.CoreWebView2.Navigate(LauncherAddress(ticket));
-                    var security = new PipeSecurity();
-                    // Inherited rules are removed and only the current user is allowed, which
-                    // matches the per-user pipe name.
-                    security.SetAccessRuleProtection(true, false);
-                    security.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    PipeSecurity security = null;
+                    // Without a SID there is no access rule to set, and Mono takes no PipeSecurity.
+                    if (user != null) {
+                        security = new PipeSecurity();
+                        // Inherited rules are removed and only the current user is allowed, which
+                        // matches the per-user pipe name.
+                        security.SetAccessRuleProtection(true, false);
+                        security.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    }
                     // Inbound only, one instance, and a 128-byte input buffer, which is enough for
                     // one 73-byte launch message.
                     activePipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte,
