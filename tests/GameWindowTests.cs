@@ -133,17 +133,20 @@ public class GameWindowTests
         var log = RegisterBrowsers();
         using (var game = new RunningGame("petpetwalk://play?browser=edge&ticket=" + Ticket))
         {
-            RunningGame.RunMain("petpetwalk://play?browser=chrome&ticket=" + OtherTicket);
-            RunningGame.Wait(() => game.Ui(() => game.View.Source.OriginalString).EndsWith(OtherTicket));
             // Messages are taken in order: once the well-formed one has reloaded the launcher, the
-            // malformed one before it has been dropped.
-            SendToPipe("edge|" + OtherTicket + "0\n");
-            SendToPipe("default|" + Ticket + "\n");
-            RunningGame.Wait(() => game.Ui(() => game.View.Source.OriginalString).EndsWith(Ticket));
-            var source = game.Ui(() => game.View.Source.OriginalString);
-            game.Ui(() => game.View.CoreWebView2.PostMessageFromPage(source, "petwalk-browser-login"));
+            // malformed one before it has been dropped. Naming no browser keeps edge.
+            SendToPipe("chrome|" + OtherTicket + "0\n");
+            SendToPipe("default|" + OtherTicket + "\n");
+            RunningGame.Wait(() => game.Ui(() => game.View.Source.OriginalString).EndsWith(OtherTicket));
+            game.Ui(() => game.View.CoreWebView2.PostMessageFromPage(game.View.Source.OriginalString, "petwalk-browser-login"));
             RunningGame.Wait(() => File.Exists(log));
-            Assert.Equal(new[] { "chrome " + RunningGame.Root + "home.html#pc-login" }, File.ReadAllLines(log));
+
+            RunningGame.RunMain("petpetwalk://play?browser=chrome&ticket=" + Ticket);
+            RunningGame.Wait(() => game.Ui(() => game.View.Source.OriginalString).EndsWith(Ticket));
+            game.Ui(() => game.View.CoreWebView2.PostMessageFromPage(game.View.Source.OriginalString, "petwalk-browser-login"));
+            RunningGame.Wait(() => File.ReadAllLines(log).Length == 2);
+            Assert.Equal(new[] { "msedge " + RunningGame.Root + "home.html#pc-login", "chrome " + RunningGame.Root + "home.html#pc-login" },
+                File.ReadAllLines(log));
         }
     }
 

@@ -59,7 +59,7 @@ internal sealed class Sandbox : IDisposable
         string window = null;
         RunningGame.Wait(() => (window = Xdotool("search --onlyvisible --name .").Split('\n').FirstOrDefault(id => id != "" && Xdotool("getwindowname " + id) == caption)) != null);
         // Without a window manager the keys go to the focused window, so the box is focused first.
-        Xdotool("windowfocus " + window);
+        RunningGame.Wait(() => Xdotool("windowfocus " + window) == "" && Xdotool("getwindowfocus") == window);
         Xdotool("key " + keys);
         RunningGame.Wait(() => Xdotool("getwindowname " + window) == "");
     }
