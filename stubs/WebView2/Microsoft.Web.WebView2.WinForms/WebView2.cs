@@ -2,7 +2,6 @@
 // Windows only. It shows the address it was navigated to instead of the page. Built everywhere but
 // Windows.
 using System;
-using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
