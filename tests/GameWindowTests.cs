@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -165,6 +164,7 @@ public class GameWindowTests
     /// </summary>
     private static string RegisterBrowsers()
     {
+        RunningGame.AssertSandboxed();
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         var log = Path.Combine(folder, "opened.txt");
         foreach (var browser in new[] { "chrome", "msedge" })

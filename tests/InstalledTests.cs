@@ -23,7 +23,7 @@ public class InstalledTests
             Assert.Empty(Directory.GetFileSystemEntries(sandbox.Home));
 
             Install(sandbox);
-            foreach (var file in new[] { "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll", "PetPetWalk.exe" })
+            foreach (var file in Sandbox.Payload)
             {
                 Assert.Equal(File.ReadAllBytes(Path.Combine(Sandbox.Output, file)), File.ReadAllBytes(Path.Combine(sandbox.App, file)));
             }
@@ -59,6 +59,7 @@ public class InstalledTests
     [Fact]
     public void RemovalRunsOnlyFromTheInstalledCopyAndKeepsAnotherLinkHandler()
     {
+        RunningGame.AssertSandboxed();
         var installation = RunningGame.Game.GetType("WindowsInstallation");
         Assert.False((bool)installation.GetMethod("HandleRemoval", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--uninstall" } }));
         var removeProtocol = installation.GetMethod("RemoveProtocol", BindingFlags.NonPublic | BindingFlags.Static);

@@ -25,10 +25,18 @@ internal sealed class RunningGame : IDisposable
     internal WebView2 View { get; private set; }
     internal Label Loading { get; private set; }
 
+    /// <summary>
+    /// The game and the tests in this process write the folders and registry of its user, which
+    /// test.sh points at a temporary HOME.
+    /// </summary>
+    internal static void AssertSandboxed()
+    {
+        Assert.StartsWith(Path.GetTempPath(), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+    }
+
     internal static void RunMain(string link)
     {
-        // The game writes its profile and reads the registry of this process's user.
-        Assert.StartsWith(Path.GetTempPath(), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+        AssertSandboxed();
         Game.GetType("OnlineGame").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
             .Invoke(null, new object[] { new[] { link } });
     }

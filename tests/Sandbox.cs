@@ -16,6 +16,8 @@ internal sealed class Sandbox : IDisposable
     internal static readonly string Installer = Path.GetFullPath(Path.Combine(Output, "..", "..", "..", "..", "001_part", "bin",
         Path.GetFileName(Path.GetDirectoryName(Output)), "net48", "Installer.exe"));
 
+    internal static readonly string[] Payload = new[] { "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll", "PetPetWalk.exe" };
+
     private readonly StringBuilder output = new StringBuilder();
 
     internal readonly string Home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
@@ -45,7 +47,7 @@ internal sealed class Sandbox : IDisposable
     internal void PlaceGame()
     {
         Directory.CreateDirectory(App);
-        foreach (var file in new[] { "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll", "PetPetWalk.exe" })
+        foreach (var file in Payload)
         {
             File.Copy(Path.Combine(Output, file), Path.Combine(App, file));
         }
