@@ -104,6 +104,7 @@ internal static class DesktopUpdater
             }
             catch (ArgumentException) { }
             catch (InvalidOperationException) { }
+            catch (System.ComponentModel.Win32Exception) { }
 
             // File.Replace needs the backup name free, so the older backup is removed first.
             if (File.Exists(previous))
