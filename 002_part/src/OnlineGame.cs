@@ -121,11 +121,11 @@ internal static class OnlineGame {
                             permission.State = CoreWebView2PermissionState.Deny;
                     };
                     view.CoreWebView2.WebMessageReceived += delegate(object source, CoreWebView2WebMessageReceivedEventArgs message) {
-                        Uri source0;
+                        Uri page;
                         // Messages are accepted only from the launcher page itself; the query and
                         // fragment are ignored by comparing the left part up to the path.
-                        if (!Uri.TryCreate(message.Source, UriKind.Absolute, out source0) ||
-                            source0.GetLeftPart(UriPartial.Path) != GameRoot + "index.html") return;
+                        if (!Uri.TryCreate(message.Source, UriKind.Absolute, out page) ||
+                            page.GetLeftPart(UriPartial.Path) != GameRoot + "index.html") return;
                         string received;
                         try { received = message.TryGetWebMessageAsString(); }
                         catch (ArgumentException) { return; }
@@ -400,8 +400,8 @@ internal static class OnlineGame {
                 // this user can write to the pipe.
                 if (count > 0 && buffer[count - 1] == '\n') {
                     string line = Encoding.ASCII.GetString(buffer, 0, count - 1);
-                    string[] value = line.Split('|');
-                    if (value.Length == 2 && (value[1].Length == 0 || TicketPattern.IsMatch(value[1]))) activate(value[1], ValidBrowser(value[0]));
+                    string[] fields = line.Split('|');
+                    if (fields.Length == 2 && (fields[1].Length == 0 || TicketPattern.IsMatch(fields[1]))) activate(fields[1], ValidBrowser(fields[0]));
                 }
                 // The server allows a single instance, so it disconnects after every message, even
                 // a rejected one, before the next client can connect.

@@ -72,15 +72,15 @@ internal static class WindowsInstallation
             {
                 return true;
             }
-            bool ownership;
-            bool game;
+            bool createdSetup;
+            bool createdGame;
             // Holding both named mutexes proves neither the game nor setup is running while files
             // are removed.
-            using (var setup = new Mutex(true, SetupMutex, out ownership))
-            using (var ownsGame = new Mutex(true, GameMutex, out game))
+            using (var setup = new Mutex(true, SetupMutex, out createdSetup))
+            using (var game = new Mutex(true, GameMutex, out createdGame))
             {
                 // The thrown message is shown to the user by the catch below.
-                if (!ownership || !game)
+                if (!createdSetup || !createdGame)
                 {
                     throw new InvalidOperationException("게임과 설치 프로그램을 닫은 뒤 다시 제거해 주세요.");
                 }
