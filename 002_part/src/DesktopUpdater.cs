@@ -22,7 +22,7 @@ internal static class DesktopUpdater
     {
         // Updates only run from the installed location, so a copy started elsewhere never replaces
         // the installed program.
-        if (!SamePath(Application.ExecutablePath, Path.Combine(AppFolder, "PetPetWalk.exe")))
+        if (!SamePath(Application.ExecutablePath, Path.Combine(AppFolder, WindowsInstallation.Executable)))
         {
             return false;
         }

@@ -37,7 +37,7 @@ internal static class OnlineGame {
         // The update step relaunches with this flag as the first argument so the new copy does not
         // check again. It is removed before parsing, because ReadProtocolOption needs exactly one
         // argument.
-        bool skipUpdate = arguments.Length > 0 && arguments[0] == "--skip-petpetwalk-update";
+        bool skipUpdate = arguments.Length > 0 && arguments[0] == DesktopUpdater.SkipFlag;
         if (skipUpdate) arguments = ArgsAfterUpdateFlag(arguments);
         string ticket = ReadTicket(arguments);
         string browser = ReadBrowser(arguments);
@@ -50,7 +50,7 @@ internal static class OnlineGame {
         bool firstInstance;
         // A Local\ mutex is per session. A second launch in the same session hands its ticket and
         // browser to the running copy and exits.
-        using (var singleInstance = new Mutex(true, @"Local\PetPetWalk.WebDesktop", out firstInstance)) {
+        using (var singleInstance = new Mutex(true, WindowsInstallation.GameMutex, out firstInstance)) {
             if (!firstInstance) {
                 SendLaunchToRunningApp(pipeName, ticket, browser);
                 return;
