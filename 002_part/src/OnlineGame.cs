@@ -198,8 +198,7 @@ internal static class OnlineGame {
                     // one 73-byte launch message.
                     activePipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous, 128, 0, security);
-                    var server = activePipe;
-                    StartLaunchReceiver(server, delegate(string incoming, string preferredBrowser) {
+                    StartLaunchReceiver(activePipe, delegate(string incoming, string preferredBrowser) {
                         if (window.IsDisposed) return;
                         window.BeginInvoke((Action)delegate {
                             if (window.WindowState == FormWindowState.Minimized) window.WindowState = FormWindowState.Normal;
@@ -262,12 +261,12 @@ internal static class OnlineGame {
                     // loop, since clients are served one at a time.
                     client.ReceiveTimeout = 1200;
                     client.SendTimeout = 1200;
-                    try { Respond(client.GetStream()); } catch (System.IO.IOException) { }
+                    try { Respond(client.GetStream()); } catch (IOException) { }
                 }
             }
         }
 
-        private static void Respond(System.Net.Sockets.NetworkStream stream) {
+        private static void Respond(NetworkStream stream) {
             var request = new StringBuilder();
             // Reads headers only, one byte at a time, until the blank line that ends them or 8192
             // characters. Any request body is never read. A client that closes early gets no
